@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+
+using System.Activities;
+using System.Activities.XamlIntegration;
+using System.Reflection;
+
+using System.Windows;
+
+using Newtonsoft.Json;
+
+namespace RPAUtils
+{
+    [ComVisible(true)]
+    [ProgId("RPAUtils.UiPath")]
+    [ClassInterface(ClassInterfaceType.AutoDispatch)]
+    [Guid("A977A33F-EE66-425D-AA32-2C9972B37EBC")]
+    public class UiPathImport
+    {
+        private static bool                               CheckType(System.Reflection.TypeInfo type)
+        {
+            if (type.FullName.IndexOf("Shared") > 0)
+                return false;
+
+            foreach (MethodInfo mi in type.DeclaredMethods)
+                if (mi.Name == "Execute" || mi.Name == "ExecuteAsync")
+                      return true;
+
+            return false;
+        }
+
+        private bool            CheckAssembly(Assembly asm)
+        {
+            if (asm.GetName().Name.IndexOf("Activities") > 0)
+                return true;
+
+            return false;
+        }
+
+        public string ExecuteUiPathActivity(string assemblypath, string typefullname, string parameters)
+        {
+
+            Assembly asm =
+            Assembly.LoadFrom(assemblypath);
+
+            if (CheckAssembly(asm))
+            {
+                foreach(Type t in asm.GetTypes())
+                    if (CheckType((TypeInfo)t))
+                    {
+                        try
+                        {
+                            var output = WorkflowInvoker.Invoke((Activity)Activator.CreateInstance(t),
+                           new Dictionary<string, object>()
+                           {
+                                { "FirstNumber", 10 },
+                                { "SecondNumber", 10 }
+                            }).ElementAt(0);
+                            return output.Value.ToString();
+                        }
+                        catch(Exception)
+                        {
+                            return "";
+                        }
+                    }
+
+            }
+            else
+                return "";
+            return "";
+        }
+
+        public void ExecuteUiPathScript(string scriptpath)
+        {
+       
+            WorkflowInvoker.Invoke(ActivityXamlServices.Load(scriptpath));
+        }
+
+        public string GetUiPathActivities()
+        {
+           string[]     files = Directory.GetFiles(Environment.ExpandEnvironmentVariables("%USERPROFILE%\\.nuget\\Packages"), "*.dll", SearchOption.AllDirectories);
+
+            List<AsmInfo>   result = new List<AsmInfo>();
+
+            if (files.Length == 0)
+                return "";
+            foreach(string asmfile in files)
+            {
+                Assembly asm = Assembly.LoadFrom(asmfile);
+                if (CheckAssembly(asm))
+                    foreach(Type t in asm.GetTypes())
+                        if (CheckType((TypeInfo)t))
+                        {
+                            AsmInfo item = new AsmInfo();
+                            item.Name = t.Name;
+                            item.Path = asmfile;
+                            result.Add(item);
+                        }
+                }
+            return JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented);
+        }
+
+        public class AsmInfo
+        {
+            public string Name { get; set; }
+            public string Path { get; set; }
+        }
+
+
+    }
+}
