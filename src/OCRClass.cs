@@ -170,7 +170,7 @@ namespace RPAUtils
             {
                 fileToOpen = ConvertToImg(filename);
             }
-            MagickImage imgtest = new MagickImage(new Image<Gray, byte>(fileToOpen).Convert<Gray, byte>().ToBitmap());
+            MagickImage imgtest = new Image<Gray, byte>(fileToOpen).Convert<Gray, byte>().ToBitmap().ToMagickImage();
             // Deskew uses a 60% threshold. Contrast is stretched and the bit depth is reduced to 2
             // before the scaling step.
             imgtest.Deskew(new Percentage(60));
