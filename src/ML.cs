@@ -165,7 +165,7 @@ namespace RPAUtils
             var predictionResult = predictionEngineMethodInfo.Invoke(ConsumeModel, args);
             Directory.SetCurrentDirectory(curdir);
 
-            return predictionResult.Score;
+            return predictionResult.Score.ToString();
         }
 
         string Recommendation(string item, string user, double limit = 0.5)
@@ -179,7 +179,7 @@ namespace RPAUtils
             Object[] args = new object[] { sampleData };
             var predictionResult = predictionEngineMethodInfo.Invoke(ConsumeModel, args);
             Directory.SetCurrentDirectory(curdir);
-            return predictionResult.Score;
+            return predictionResult.Score.ToString();
         }
     }
 }

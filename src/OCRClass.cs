@@ -76,8 +76,8 @@ namespace RPAUtils
         {
             
             // Needs the TESSDATA_PREFIX environment variable pointing at the folder that contains
-            // "tessdata". The language is always "rus" regardless of the lang argument.
-            engine = new TesseractEngine(Environment.GetEnvironmentVariable("TESSDATA_PREFIX") + @"\tessdata", "rus", EngineMode.TesseractOnly);
+            // "tessdata".
+            engine = new TesseractEngine(Environment.GetEnvironmentVariable("TESSDATA_PREFIX") + @"\tessdata", lang, EngineMode.TesseractOnly);
             //Blacklist errors chars
             engine.SetVariable("tessedit_char_blacklist", "'#%^&~`№|[]{}<>‹‘’");
 
