@@ -132,11 +132,13 @@ namespace RPAUtils
         /// </summary>
         private Bitmap ScreenCapture()
         {
-            IntPtr hdc = System.Drawing.Graphics.FromHwnd(IntPtr.Zero).GetHdc();
+            var screen = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+            IntPtr hdc = screen.GetHdc();
 
             int PhysicalScreenHeight = GetDeviceCaps(hdc, (int)DeviceCap.Desktopvertres);
 
             int PhysicalScreenWidth = GetDeviceCaps(hdc, (int)DeviceCap.Desktophorzres);
+            screen.ReleaseHdc(hdc);
 
             int screenHeight = System.Windows.Forms.SystemInformation.VirtualScreen.Height;
             int screenWidth = System.Windows.Forms.SystemInformation.VirtualScreen.Width;

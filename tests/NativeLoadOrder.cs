@@ -1,0 +1,33 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace System.Runtime.CompilerServices
+{
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace RPAUtils.Tests
+{
+    /// <summary>
+    /// Magick.NET's native library carries its own GLib, cairo and fontconfig, and Mono loads every
+    /// native library into the global scope, where either copy breaks the other. So, before any test,
+    /// libgdiplus and the other natives load first, and Magick.NET's library last, bound to its own
+    /// copies (RTLD_DEEPBIND).
+    /// </summary>
+    static class NativeLoadOrder
+    {
+        [DllImport("libdl.so.2")]
+        static extern IntPtr dlopen(string file, int mode);
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Load()
+        {
+            new Bitmap(1, 1).Dispose();
+            const int RTLD_NOW = 2, RTLD_DEEPBIND = 8, RTLD_GLOBAL = 0x100;
+            foreach (string library in new[] { "x64/libleptonica-1.82.0.so", "x64/libtesseract50.so" })
+                dlopen(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, library), RTLD_NOW | RTLD_GLOBAL);
+            dlopen(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libMagick.Native-Q8-x64.dll.so"), RTLD_NOW | RTLD_DEEPBIND);
+        }
+    }
+}
