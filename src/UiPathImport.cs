@@ -49,16 +49,15 @@ namespace RPAUtils
             if (CheckAssembly(asm))
             {
                 foreach(Type t in asm.GetTypes())
-                    if (CheckType((TypeInfo)t))
+                    if (t.FullName == typefullname && CheckType((TypeInfo)t))
                     {
                         try
                         {
-                            var output = WorkflowInvoker.Invoke((Activity)Activator.CreateInstance(t),
-                           new Dictionary<string, object>()
-                           {
-                                { "FirstNumber", 10 },
-                                { "SecondNumber", 10 }
-                            }).ElementAt(0);
+                            // Each parameter reaches the InArgument<T> of its name as that T.
+                            var inputs = new Dictionary<string, object>();
+                            foreach (var p in Newtonsoft.Json.Linq.JObject.Parse(parameters).Properties())
+                                inputs[p.Name] = p.Value.ToObject(t.GetProperty(p.Name).PropertyType.GetGenericArguments()[0]);
+                            var output = WorkflowInvoker.Invoke((Activity)Activator.CreateInstance(t), inputs).ElementAt(0);
                             return output.Value.ToString();
                         }
                         catch(Exception)

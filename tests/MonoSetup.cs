@@ -10,12 +10,12 @@ namespace System.Runtime.CompilerServices
 namespace RPAUtils.Tests
 {
     /// <summary>
-    /// Magick.NET's native library carries its own GLib, cairo and fontconfig, and Mono loads every
-    /// native library into the global scope, where either copy breaks the other. So, before any test,
-    /// libgdiplus and the other natives load first, and Magick.NET's library last, bound to its own
+    /// What the program's host would set up under Mono before any test. Mono's CodeDom has no JScript,
+    /// so the stand-in provider is registered. And Magick.NET's native library carries its own GLib, cairo and fontconfig, and Mono loads every
+    /// native library into the global scope, where either copy breaks the other. So libgdiplus and the other natives load first, and Magick.NET's library last, bound to its own
     /// copies (RTLD_DEEPBIND).
     /// </summary>
-    static class NativeLoadOrder
+    static class MonoSetup
     {
         [DllImport("libdl.so.2")]
         static extern IntPtr dlopen(string file, int mode);
@@ -23,6 +23,7 @@ namespace RPAUtils.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Load()
         {
+            JScriptProvider.JScriptCodeProvider.Register();
             new Bitmap(1, 1).Dispose();
             const int RTLD_NOW = 2, RTLD_DEEPBIND = 8, RTLD_GLOBAL = 0x100;
             foreach (string library in new[] { "x64/libleptonica-1.82.0.so", "x64/libtesseract50.so" })

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RPAUtils.Tests
+{
+    public class UiPathTests
+    {
+        const string Activities = @"using System.Activities; using System.IO;
+            namespace Fixture {
+                public class AddNumbers : CodeActivity<int> {
+                    public InArgument<int> FirstNumber { get; set; }
+                    public InArgument<int> SecondNumber { get; set; }
+                    protected override int Execute(CodeActivityContext context) { return FirstNumber.Get(context) + SecondNumber.Get(context); }
+                }
+                public class JoinTexts : CodeActivity<string> {
+                    public InArgument<string> Left { get; set; }
+                    public InArgument<double> Right { get; set; }
+                    protected override string Execute(CodeActivityContext context) { return Left.Get(context) + ""/"" + Right.Get(context); }
+                }
+                public class WriteDone : CodeActivity {
+                    public string Path { get; set; }
+                    protected override void Execute(CodeActivityContext context) { File.WriteAllText(Path, ""done""); }
+                }
+            }";
+
+        static string ActivityAssembly(string dir, string name) =>
+            Fixtures.Compile(dir, name, Activities, Path.GetFullPath("System.Activities.dll"));
+
+        [Fact]
+        public void ExecuteUiPathActivityRunsTheNamedTypeWithTheParameters()
+        {
+            string dir = Fixtures.NewFolder();
+            var uipath = new UiPathImport();
+
+            string activities = ActivityAssembly(dir, "Fixture.Activities");
+            Assert.Equal("5", uipath.ExecuteUiPathActivity(activities, "Fixture.AddNumbers", "{\"FirstNumber\": 2, \"SecondNumber\": 3}"));
+            Assert.Equal("a/2.5", uipath.ExecuteUiPathActivity(activities, "Fixture.JoinTexts", "{\"Left\": \"a\", \"Right\": 2.5}"));
+            Assert.Equal("", uipath.ExecuteUiPathActivity(ActivityAssembly(dir, "FixtureTasks"), "Fixture.AddNumbers", "{\"FirstNumber\": 2, \"SecondNumber\": 3}"));
+        }
+
+        [Fact]
+        public void ExecuteUiPathScriptRunsTheXamlWorkflow()
+        {
+            string dir = Fixtures.NewFolder();
+            Assembly.LoadFrom(ActivityAssembly(dir, "Script.Activities"));
+            string done = Path.Combine(dir, "done.txt");
+            File.WriteAllText(Path.Combine(dir, "flow.xaml"), "<WriteDone xmlns=\"clr-namespace:Fixture;assembly=Script.Activities\" Path=\"" + done + "\" />");
+
+            new UiPathImport().ExecuteUiPathScript(Path.Combine(dir, "flow.xaml"));
+
+            Assert.Equal("done", File.ReadAllText(done));
+        }
+
+        [Fact]
+        public void GetUiPathActivitiesListsTheActivityTypesUnderTheNuGetFolder()
+        {
+            // Here the Windows path %USERPROFILE%\.nuget\Packages is one folder name beside USERPROFILE.
+            string profile = Path.Combine(Fixtures.NewFolder(), "user");
+            string packages = Directory.CreateDirectory(profile + "\\.nuget\\Packages/fixture").FullName;
+            string activities = ActivityAssembly(packages, "Listed.Activities");
+            Environment.SetEnvironmentVariable("USERPROFILE", profile);
+
+            var listed = JArray.Parse(new UiPathImport().GetUiPathActivities());
+
+            Assert.Equal(new[] { "AddNumbers", "JoinTexts", "WriteDone" }, listed.Select(a => (string)a["Name"]).OrderBy(n => n));
+            Assert.All(listed, a => Assert.Equal(activities, (string)a["Path"]));
+        }
+    }
+}
