@@ -11,9 +11,11 @@ namespace RPAUtils.Tests
 {
     /// <summary>
     /// What the program's host would set up under Mono before any test. Mono's CodeDom has no JScript,
-    /// so the stand-in provider is registered. And Magick.NET's native library carries its own GLib, cairo and fontconfig, and Mono loads every
-    /// native library into the global scope, where either copy breaks the other. So libgdiplus and the other natives load first, and Magick.NET's library last, bound to its own
-    /// copies (RTLD_DEEPBIND).
+    /// so the stand-in provider is registered. Mono loads every native library into the global scope:
+    /// WinForms starts GTK+ 2 for its colours, which breaks once OpenCV has brought in GTK+ 3, so WinForms
+    /// starts first. Magick.NET's native library carries its own GLib, cairo and fontconfig, where either
+    /// copy breaks the other, so libgdiplus and Tesseract's natives load before it, and it is bound to
+    /// its own copies (RTLD_DEEPBIND).
     /// </summary>
     static class MonoSetup
     {
@@ -24,6 +26,7 @@ namespace RPAUtils.Tests
         internal static void Load()
         {
             JScriptProvider.JScriptCodeProvider.Register();
+            _ = System.Windows.Forms.SystemInformation.VirtualScreen;
             new Bitmap(1, 1).Dispose();
             const int RTLD_NOW = 2, RTLD_DEEPBIND = 8, RTLD_GLOBAL = 0x100;
             foreach (string library in new[] { "x64/libleptonica-1.82.0.so", "x64/libtesseract50.so" })
