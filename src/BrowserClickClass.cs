@@ -41,7 +41,10 @@ namespace RPAUtils
                     // the user's open browser windows close too.
                     foreach (var chromeDriverProcess in chromeDriverProcesses)
                     {
-                        chromeDriverProcess.Kill();
+                        // A child process may already have ended, or be ending, with its parent.
+                        try { chromeDriverProcess.Kill(); }
+                        catch (InvalidOperationException) { }
+                        catch (System.ComponentModel.Win32Exception) { }
                     }
                     // Gives the killed processes time to exit before a new Chrome opens the same
                     // profile directory.

@@ -43,7 +43,8 @@ namespace RPAUtils
             double[] minValues, maxValues;
             System.Drawing.Point[] minLocations = null, maxLocations = null;
             // Uses passed tolerance and tries its best to find a match using different sizes
-            using (var src = new Image<Bgr, byte>(ScreenCapture()))
+            using (var screen = ScreenCapture())
+            using (var src = new Image<Bgr, byte>(screen))
             using (var template = new Image<Bgr, byte>(imagePath))
             {
                 // Scales are tried from 1.0 outward, so the scale nearest the original size wins
@@ -53,9 +54,10 @@ namespace RPAUtils
                 double matchedSize = 1.0;
                 foreach (double size in tolerances)
                 {
-                    // A scale that makes the template larger than the capture would leave nothing
-                    // to match against, so the screen must be larger than the biggest scaled
-                    // template.
+                    // A scale that makes the template larger than the capture leaves nothing to
+                    // match against, so it is skipped.
+                    if ((int)(template.Width * size) > src.Width || (int)(template.Height * size) > src.Height)
+                        continue;
                     using (var image = template.Resize(size, Emgu.CV.CvEnum.Inter.Linear))
                     using (var match = src.MatchTemplate(image, Emgu.CV.CvEnum.TemplateMatchingType.CcoeffNormed))
                     {
@@ -116,14 +118,17 @@ namespace RPAUtils
             Bitmap src = ScreenCapture();
             Rectangle cloneRect = new Rectangle(x, y, width, height);
             var bitmap = src.Clone(cloneRect, PixelFormat.Undefined);
+            src.Dispose();
             var tempImage = GetTempFilePathWithExtension(".png");
             bitmap.Save(tempImage);
+            bitmap.Dispose();
             return tempImage;
         }
         public void SaveScreenshot(string FileName )
         {
             Bitmap src = ScreenCapture();
             src.Save(FileName);
+            src.Dispose();
         }
         /// <summary>
         /// The capture covers the whole virtual screen. Under DPI scaling, SystemInformation can

@@ -29,8 +29,6 @@ namespace RPAUtils
         /// </summary>
         public void InitModel(string path, string mltype = "Text classification", string settings = "{ 'labels': 0}")
         {
-            // Fields absent from the settings JSON stay 0, so the input column defaults to Col0.
-            ModelSettings = JsonConvert.DeserializeObject<ModelSettingsStruct>(settings);
             string Name = "";
             // Text and data classification share the SampleClassification namespace. Any other
             // type name is used as given, so it must match the generated namespace suffix.
@@ -39,13 +37,15 @@ namespace RPAUtils
             else if (mltype == "Image classification")
                 Name = "ImageClassification";
             else Name = mltype;
-            ModelType = mltype;
 
             // Only the first matching Sample*.dll is loaded, in whatever order the file system
             // returns them. With no match the method returns early, ModelInitialized keeps its
-            // previous value, and every later call keeps the earlier model.
+            // previous value, and every later call keeps the earlier model, its type and settings.
             string[] p = Directory.GetFiles(path, "Sample*.dll", SearchOption.AllDirectories);
             if (p.Length == 0) return;
+            // Fields absent from the settings JSON stay 0, so the input column defaults to Col0.
+            ModelSettings = JsonConvert.DeserializeObject<ModelSettingsStruct>(settings);
+            ModelType = mltype;
             Assembly assembly = Assembly.LoadFrom(p[0]);
             assemblypath = Path.GetDirectoryName(p[0]);
             Type ModelInput = assembly.GetType("Sample" + Name + ".Model.ModelInput");

@@ -131,7 +131,10 @@ namespace RPAUtils
             output3 = null;
             GC.Collect();
             
-            // Average height of the counted line blobs.
+            // Average height of the counted line blobs. A page with none, such as a blank one,
+            // gets the 18-pixel noise limit.
+            if (totallinescount == 0)
+                return 18;
             return Convert.ToInt32(Math.Round((double)totalwidth/(double)totallinescount,0));
         }
         private int GetBgColor(Image<Gray, byte> img)
@@ -171,6 +174,9 @@ namespace RPAUtils
                 fileToOpen = ConvertToImg(filename);
             }
             MagickImage imgtest = new Image<Gray, byte>(fileToOpen).Convert<Gray, byte>().ToBitmap().ToMagickImage();
+            // The page rendered from a PDF is only needed until it is read.
+            if (fileToOpen != filename)
+                File.Delete(fileToOpen);
             // Deskew uses a 60% threshold. Contrast is stretched and the bit depth is reduced to 2
             // before the scaling step.
             imgtest.Deskew(new Percentage(60));
@@ -179,6 +185,7 @@ namespace RPAUtils
             imgtest.Depth = 2;
 
             Bitmap finimage = imgtest.ToBitmap();
+            imgtest.Dispose();
 
             // Scale factor from the prepared page back to its original pixel size. For example, a
             // 2480-pixel-wide page with a 8000 target gives k ≈ 3.23. Getselectedtext multiplies

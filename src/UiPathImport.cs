@@ -32,6 +32,13 @@ namespace RPAUtils
             return false;
         }
 
+        // Of an assembly whose types do not all load, for want of a dependency, the ones that do.
+        private static IEnumerable<Type> LoadableTypes(Assembly asm)
+        {
+            try { return asm.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
         private bool            CheckAssembly(Assembly asm)
         {
             if (asm.GetName().Name.IndexOf("Activities") > 0)
@@ -48,7 +55,7 @@ namespace RPAUtils
 
             if (CheckAssembly(asm))
             {
-                foreach(Type t in asm.GetTypes())
+                foreach(Type t in LoadableTypes(asm))
                     if (t.FullName == typefullname && CheckType((TypeInfo)t))
                     {
                         try
@@ -62,7 +69,7 @@ namespace RPAUtils
                         }
                         catch(Exception)
                         {
-                            return "";
+                            throw;
                         }
                     }
 
@@ -88,9 +95,13 @@ namespace RPAUtils
                 return "";
             foreach(string asmfile in files)
             {
-                Assembly asm = Assembly.LoadFrom(asmfile);
+                Assembly asm;
+                // Native and unloadable dlls are passed over.
+                try { asm = Assembly.LoadFrom(asmfile); }
+                catch (BadImageFormatException) { continue; }
+                catch (FileLoadException) { continue; }
                 if (CheckAssembly(asm))
-                    foreach(Type t in asm.GetTypes())
+                    foreach(Type t in LoadableTypes(asm))
                         if (CheckType((TypeInfo)t))
                         {
                             AsmInfo item = new AsmInfo();

@@ -56,6 +56,7 @@ namespace RPAUtils.Tests
 
             Assert.Contains("INVOICE TOTAL", text);
             Assert.Contains("PAID IN FULL", text);
+            Assert.Equal("", new OCRClass().GetText(TextImage(), lang: "eng", resolution: 2400).Trim());
         }
 
         [Fact]

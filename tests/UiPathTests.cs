@@ -62,12 +62,16 @@ namespace RPAUtils.Tests
             string profile = Path.Combine(Fixtures.NewFolder(), "user");
             string packages = Directory.CreateDirectory(profile + "\\.nuget\\Packages/fixture").FullName;
             string activities = ActivityAssembly(packages, "Listed.Activities");
+            // Beside them: a native dll, and activities of which one needs an assembly that is not there.
+            File.WriteAllBytes(Path.Combine(packages, "native.dll"), new byte[64]);
+            string partial = Fixtures.Compile(packages, "Partial.Activities", "namespace Partial { public class Lost : Missing.Shape { public void Execute() {} } public class Kept { public void Execute() {} } }",
+                Fixtures.Compile(Fixtures.NewFolder(), "Missing", "namespace Missing { public class Shape {} }"));
             Environment.SetEnvironmentVariable("USERPROFILE", profile);
 
             var listed = JArray.Parse(new UiPathImport().GetUiPathActivities());
 
-            Assert.Equal(new[] { "AddNumbers", "JoinTexts", "WriteDone" }, listed.Select(a => (string)a["Name"]).OrderBy(n => n));
-            Assert.All(listed, a => Assert.Equal(activities, (string)a["Path"]));
+            Assert.Equal(new[] { "AddNumbers", "JoinTexts", "Kept", "WriteDone" }, listed.Select(a => (string)a["Name"]).OrderBy(n => n));
+            Assert.All(listed, a => Assert.Equal((string)a["Name"] == "Kept" ? partial : activities, (string)a["Path"]));
         }
     }
 }
