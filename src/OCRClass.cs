@@ -87,32 +87,32 @@ namespace RPAUtils
         }
 
         
-        private int getfontsize(Image<Gray, byte> output3)
+        private int getfontsize(Image<Gray, byte> image)
         {
             
             // Horizontal Sobel edges binarized at 50, then dilated with a wide 50x10 kernel, so
             // the characters of one line merge into a single blob whose height approximates the
             // text line height.
-            Image<Gray, byte> inverted_sobel_abs_thresh2 = output3.Convert<Gray, Byte>().Sobel(1, 0, 3)
+            Image<Gray, byte> sobel_abs_thresh = image.Convert<Gray, Byte>().Sobel(1, 0, 3)
                 .AbsDiff(new Gray(0.0))
                 .Convert<Gray, byte>()
                 .ThresholdBinary(new Gray(50.0), new Gray(255.0));
 
             Mat element = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, new System.Drawing.Size(50, 10), new System.Drawing.Point(-1, -1));
 
-            Image<Gray, byte> dilated_thresh2 = inverted_sobel_abs_thresh2.MorphologyEx(MorphOp.Dilate,
+            Image<Gray, byte> dilated_thresh = sobel_abs_thresh.MorphologyEx(MorphOp.Dilate,
                 element, new System.Drawing.Point(-1, -1), 1, BorderType.Reflect, new MCvScalar(255.0));
 
             Emgu.CV.Util.VectorOfVectorOfPoint contours = new Emgu.CV.Util.VectorOfVectorOfPoint();
             Mat hier = new Mat();
 
 
-            CvInvoke.FindContours(dilated_thresh2, contours,
+            CvInvoke.FindContours(dilated_thresh, contours,
                    hier, RetrType.External,
                    Emgu.CV.CvEnum.ChainApproxMethod.ChainApproxTc89Kcos);
 
             int totallinescount = 0;
-            int totalwidth = 0;
+            int totalheight = 0;
             for (int i = 0; i < contours.Size; i++)
             {
 
@@ -123,19 +123,19 @@ namespace RPAUtils
                 if (rectangle.Height> 18)
                 {
                     totallinescount++;
-                    totalwidth += (rectangle.Height);
+                    totalheight += (rectangle.Height);
 
                 }
 
             }
-            output3 = null;
+            image = null;
             GC.Collect();
             
             // Average height of the counted line blobs. A page with none, such as a blank one,
             // gets the 18-pixel noise limit.
             if (totallinescount == 0)
                 return 18;
-            return Convert.ToInt32(Math.Round((double)totalwidth/(double)totallinescount,0));
+            return Convert.ToInt32(Math.Round((double)totalheight/(double)totallinescount,0));
         }
         private int GetBgColor(Image<Gray, byte> img)
         {
@@ -165,27 +165,26 @@ namespace RPAUtils
         {
             Init(lang, psm, resolution);
 
-            string fileToOpen = "";
-            fileToOpen = filename;
+            string fileToOpen = filename;
             // Only a lowercase "pdf" ending is routed through the PDF renderer; any other file is
             // opened directly as an image.
             if (filename.Substring(filename.Length - 3) == "pdf")
             {
                 fileToOpen = ConvertToImg(filename);
             }
-            MagickImage imgtest = new Image<Gray, byte>(fileToOpen).Convert<Gray, byte>().ToBitmap().ToMagickImage();
+            MagickImage magickimage = new Image<Gray, byte>(fileToOpen).Convert<Gray, byte>().ToBitmap().ToMagickImage();
             // The page rendered from a PDF is only needed until it is read.
             if (fileToOpen != filename)
                 File.Delete(fileToOpen);
             // Deskew uses a 60% threshold. Contrast is stretched and the bit depth is reduced to 2
             // before the scaling step.
-            imgtest.Deskew(new Percentage(60));
-            imgtest.Alpha(AlphaOption.Off);
-            imgtest.ContrastStretch(new Percentage(0));
-            imgtest.Depth = 2;
+            magickimage.Deskew(new Percentage(60));
+            magickimage.Alpha(AlphaOption.Off);
+            magickimage.ContrastStretch(new Percentage(0));
+            magickimage.Depth = 2;
 
-            Bitmap finimage = imgtest.ToBitmap();
-            imgtest.Dispose();
+            Bitmap finimage = magickimage.ToBitmap();
+            magickimage.Dispose();
 
             // Scale factor from the prepared page back to its original pixel size. For example, a
             // 2480-pixel-wide page with a 8000 target gives k ≈ 3.23. Getselectedtext multiplies
@@ -207,21 +206,21 @@ namespace RPAUtils
             int colorgray = (int)inputImage.GetAverage().Intensity;
             // Adaptive-threshold constant grows as the page gets darker. For example, an average
             // of 200 gives (55+40)/6 ≈ 15.8, rounded to 16 and then made odd as 17.
-            int bs = Convert.ToInt32(Math.Round((255 - colorgray + 40) / 6.0, 0));
-            if (bs % 2 == 0)
+            int thresholdconstant = Convert.ToInt32(Math.Round((255 - colorgray + 40) / 6.0, 0));
+            if (thresholdconstant % 2 == 0)
             {
-                bs = bs + 1;
+                thresholdconstant = thresholdconstant + 1;
             }
             // Threshold block size follows the measured text line height. For example, a height of
             // 42 gives 42/2.1 = 20, which becomes 21. Adaptive thresholding needs an odd block
             // size, hence the +1.
-            int cc = Convert.ToInt32(Math.Round(getfontsize(inputImage) / 2.1, 0));
-            if (cc % 2 == 0)
+            int blocksize = Convert.ToInt32(Math.Round(getfontsize(inputImage) / 2.1, 0));
+            if (blocksize % 2 == 0)
             {
-                cc = cc + 1;
+                blocksize = blocksize + 1;
             }
             inputImage = inputImage.SmoothGaussian(11);
-            inputImage = inputImage.ThresholdAdaptive(new Gray(255), AdaptiveThresholdType.GaussianC, ThresholdType.Binary, cc, new Gray(bs));
+            inputImage = inputImage.ThresholdAdaptive(new Gray(255), AdaptiveThresholdType.GaussianC, ThresholdType.Binary, blocksize, new Gray(thresholdconstant));
             Bitmap completePageBitmap = inputImage.ToBitmap();
             inputImage = null;
 
@@ -230,7 +229,7 @@ namespace RPAUtils
             // Without line removal, the thresholded page is used as is.
             if (removelines==false) { preparedimage = completePageBitmap; return; }
          
-            Image<Gray, byte> output2 = new Image<Gray, byte>(completePageBitmap);
+            Image<Gray, byte> pageimage = new Image<Gray, byte>(completePageBitmap);
 
             
 
@@ -241,23 +240,20 @@ namespace RPAUtils
 
             // The probabilistic Hough step keeps only segments at least 1000 pixels long with gaps
             // up to 20, so long rules are found but text strokes are not.
-            var edges = output2.Canny(16, 16).HoughLinesBinary(1, Math.PI / 16, 10, 1000, 20);
+            var lines = pageimage.Canny(16, 16).HoughLinesBinary(1, Math.PI / 16, 10, 1000, 20);
 
             
 
-            foreach (LineSegment2D l in edges[0])
+            foreach (LineSegment2D line in lines[0])
             {
-
-
-                LineSegment2D L = new LineSegment2D(new System.Drawing.Point(l.P1.X, l.P1.Y), new System.Drawing.Point(l.P2.X, l.P2.Y));
 
                 // Painting each detected rule white with a 13-pixel pen erases it along with any
                 // slight thickness left after thresholding.
-                output2.Draw(L, new Gray(255.0), 13);
+                pageimage.Draw(line, new Gray(255.0), 13);
             }
 
-            Bitmap removelinesimage = output2.ToBitmap();
-            output2 = null;
+            Bitmap removelinesimage = pageimage.ToBitmap();
+            pageimage = null;
             GC.Collect();
             preparedimage = removelinesimage; 
 
@@ -282,27 +278,26 @@ namespace RPAUtils
             
             string text = string.Empty;
 
-            Image<Gray, byte> output;
-            output = new Image<Gray, byte>(preparedimage);
+            Image<Gray, byte> output = new Image<Gray, byte>(preparedimage);
             
             // The selection JSON must have numeric left, top, width and height fields.
-            dynamic resarray = JsonConvert.DeserializeObject(selection);
+            dynamic region = JsonConvert.DeserializeObject(selection);
         
-            int fsize = 3;
+            int inset = 3;
             // The selection is given in original-page coordinates and scaled by k into the
             // enlarged page. For example, left 100 with delta 0, offset 0 and k 2 gives (100+3)*2
-            // = 206. fsize trims 3 pixels off the left and top and shrinks width and height by the
+            // = 206. inset trims 3 pixels off the left and top and shrinks width and height by the
             // same amount.
-            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(Convert.ToInt32(Math.Round((Convert.ToInt32(resarray.left) - delta + fsize + leftoffset) * k)), Convert.ToInt32(Math.Round((Convert.ToInt32(resarray.top) - delta + fsize + topoffset) * k)), Convert.ToInt32(Math.Round((Convert.ToInt32(resarray.width) + addwidth - fsize + delta) * k)), Convert.ToInt32(Math.Round((Convert.ToInt32(resarray.height) + addheight - fsize + delta) * k)));
+            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(Convert.ToInt32(Math.Round((Convert.ToInt32(region.left) - delta + inset + leftoffset) * k)), Convert.ToInt32(Math.Round((Convert.ToInt32(region.top) - delta + inset + topoffset) * k)), Convert.ToInt32(Math.Round((Convert.ToInt32(region.width) + addwidth - inset + delta) * k)), Convert.ToInt32(Math.Round((Convert.ToInt32(region.height) + addheight - inset + delta) * k)));
             // Copy fails if the scaled rectangle falls outside the prepared image.
-            Image<Gray, byte> img1 = output.Copy(rect);
+            Image<Gray, byte> cropped = output.Copy(rect);
             output = null;
             // A white margin, widest on the left (50), so Tesseract does not clip glyphs touching
             // the crop edge.
-            CvInvoke.CopyMakeBorder(img1, img1, 5, 5, 50, 5, BorderType.Constant, new MCvScalar(255));
+            CvInvoke.CopyMakeBorder(cropped, cropped, 5, 5, 50, 5, BorderType.Constant, new MCvScalar(255));
 
-            Bitmap imgInBitMap = img1.Mat.Bitmap;
-            img1 = null;
+            Bitmap imgInBitMap = cropped.Mat.Bitmap;
+            cropped = null;
             using (var pix = PixConverter.ToPix(imgInBitMap))
             {
                 using (var page = engine.Process(pix))
@@ -310,8 +305,6 @@ namespace RPAUtils
                     text = page.GetText();
                 }
             }
-            img1 = null;
-            output = null;
             GC.Collect();
 
             return text;
@@ -324,24 +317,24 @@ namespace RPAUtils
             PrepareImage(filename, true,  psm, lang,  resolution);
 
 
-            Image<Gray, byte> completePageBitmap = new Image<Gray, byte>(preparedimage);
+            Image<Gray, byte> completePageImage = new Image<Gray, byte>(preparedimage);
             List<TextBlock> textBlocks = new List<TextBlock>();
 
-            Image<Gray, byte> inverted_sobel_abs_thresh2 = completePageBitmap.Convert<Gray, Byte>().Sobel(1, 0, 3)
+            Image<Gray, byte> sobel_abs_thresh = completePageImage.Convert<Gray, Byte>().Sobel(1, 0, 3)
                 .AbsDiff(new Gray(0.0))
                 .Convert<Gray, byte>()
                 .ThresholdBinary(new Gray(50.0), new Gray(255.0));
 
             Mat element = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, new System.Drawing.Size(50, 10), new System.Drawing.Point(-1, -1));
 
-            Image<Gray, byte> dilated_thresh2 = inverted_sobel_abs_thresh2.MorphologyEx(MorphOp.Dilate,
+            Image<Gray, byte> dilated_thresh = sobel_abs_thresh.MorphologyEx(MorphOp.Dilate,
                 element, new System.Drawing.Point(-1, -1), 1, BorderType.Reflect, new MCvScalar(255.0));
 
             Emgu.CV.Util.VectorOfVectorOfPoint contours = new Emgu.CV.Util.VectorOfVectorOfPoint();
             Mat hier = new Mat();
 
 
-            CvInvoke.FindContours(dilated_thresh2, contours,
+            CvInvoke.FindContours(dilated_thresh, contours,
                    hier, RetrType.External,
                    Emgu.CV.CvEnum.ChainApproxMethod.ChainApproxTc89Kcos);
 
@@ -357,19 +350,19 @@ namespace RPAUtils
                 // are too short, and large graphics, are skipped.
                 if (rectangle.Width > 70 && rectangle.Height > 20 && rectangle.Height<200)
                     {
-                    Image<Gray, byte> img1 = completePageBitmap.Copy(rectangle);
-                    CvInvoke.CopyMakeBorder(img1, img1, 5, 5, 50, 5, BorderType.Constant, new MCvScalar(255));
-                    Bitmap imgInBitMap = img1.Mat.Bitmap;
+                    Image<Gray, byte> cropped = completePageImage.Copy(rectangle);
+                    CvInvoke.CopyMakeBorder(cropped, cropped, 5, 5, 50, 5, BorderType.Constant, new MCvScalar(255));
+                    Bitmap imgInBitMap = cropped.Mat.Bitmap;
 
-                    string text = RecognizeText(imgInBitMap, psm); ;
+                    string text = RecognizeText(imgInBitMap, psm);
 
                     TextBlock textblock;
                     // Block geometry is divided by k so the JSON reports original-page
                     // coordinates, matching what Getselectedtext expects.
-                    textblock.X = Convert.ToInt32(Math.Round((double)(rectangle.X / k)));
-                    textblock.Y = Convert.ToInt32(Math.Round((double)(rectangle.Y / k)));
-                    textblock.Width = Convert.ToInt32(Math.Round((double)(rectangle.Width / k)));
-                    textblock.Height = Convert.ToInt32(Math.Round((double)(rectangle.Height / k)));
+                    textblock.X = Convert.ToInt32(Math.Round(rectangle.X / k));
+                    textblock.Y = Convert.ToInt32(Math.Round(rectangle.Y / k));
+                    textblock.Width = Convert.ToInt32(Math.Round(rectangle.Width / k));
+                    textblock.Height = Convert.ToInt32(Math.Round(rectangle.Height / k));
                     textblock.Text = text;
                     textBlocks.Add(textblock);
                     
