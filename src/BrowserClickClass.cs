@@ -35,14 +35,14 @@ namespace RPAUtils
                     options.AddArguments(@"user-data-dir=C:\Users\" + Environment.UserName + "\\AppData\\Local\\Google\\Chrome\\User Data");
 
                     // close all chrome instances before starting selenium
-                    System.Diagnostics.Process[] chromeDriverProcesses = System.Diagnostics.Process.GetProcessesByName("chrome");
+                    System.Diagnostics.Process[] chromeProcesses = System.Diagnostics.Process.GetProcessesByName("chrome");
 
                     // Every running chrome process is ended, not only ones Selenium started, so
                     // the user's open browser windows close too.
-                    foreach (var chromeDriverProcess in chromeDriverProcesses)
+                    foreach (var chromeProcess in chromeProcesses)
                     {
                         // A child process may already have ended, or be ending, with its parent.
-                        try { chromeDriverProcess.Kill(); }
+                        try { chromeProcess.Kill(); }
                         catch (InvalidOperationException) { }
                         catch (System.ComponentModel.Win32Exception) { }
                     }

@@ -49,10 +49,10 @@ namespace RPAUtils
             {
                 // Scales are tried from 1.0 outward, so the scale nearest the original size wins
                 // over more distant ones that might also match.
-                double[] tolerances = new double[] { 1.0, 0.9, 1.1, 0.8, 1.2, .7, 1.3, .6, 1.4, .5, 1.5, .4, 1.6, 0.3, 1.7, .2, 1.8, .1, 1.9 };
+                double[] scales = new double[] { 1.0, 0.9, 1.1, 0.8, 1.2, .7, 1.3, .6, 1.4, .5, 1.5, .4, 1.6, 0.3, 1.7, .2, 1.8, .1, 1.9 };
                 bool found = false;
                 double matchedSize = 1.0;
-                foreach (double size in tolerances)
+                foreach (double size in scales)
                 {
                     // A scale that makes the template larger than the capture leaves nothing to
                     // match against, so it is skipped.
