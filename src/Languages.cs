@@ -34,7 +34,6 @@ namespace RPAUtils
 
         public string execute(string code, string language = "C#")
         {
-            string _result;
             using (CodeDomProvider provider = GetCurrentProvider(language))
             {
                 CompilerParameters cp = new CompilerParameters();
@@ -44,9 +43,7 @@ namespace RPAUtils
                              
                 Type workclass = cr.CompiledAssembly.GetType("WorkClass"); // Obtain WorkClass type from loaded assembly
                 object instance = Activator.CreateInstance(workclass); // Create instance of WorkClass
-                _result = workclass.GetMethod("Execute").Invoke(instance, new object[] { }).ToString(); // Invoke Execute method on WorkClass instance
-                
-                return _result;
+                return workclass.GetMethod("Execute").Invoke(instance, new object[] { }).ToString(); // Invoke Execute method on WorkClass instance
             }
 
         }

@@ -58,19 +58,12 @@ namespace RPAUtils
                 foreach(Type t in LoadableTypes(asm))
                     if (t.FullName == typefullname && CheckType((TypeInfo)t))
                     {
-                        try
-                        {
-                            // Each parameter reaches the InArgument<T> of its name as that T.
-                            var inputs = new Dictionary<string, object>();
-                            foreach (var p in Newtonsoft.Json.Linq.JObject.Parse(parameters).Properties())
-                                inputs[p.Name] = p.Value.ToObject(t.GetProperty(p.Name).PropertyType.GetGenericArguments()[0]);
-                            var output = WorkflowInvoker.Invoke((Activity)Activator.CreateInstance(t), inputs).ElementAt(0);
-                            return output.Value.ToString();
-                        }
-                        catch(Exception)
-                        {
-                            throw;
-                        }
+                        // Each parameter reaches the InArgument<T> of its name as that T.
+                        var inputs = new Dictionary<string, object>();
+                        foreach (var p in Newtonsoft.Json.Linq.JObject.Parse(parameters).Properties())
+                            inputs[p.Name] = p.Value.ToObject(t.GetProperty(p.Name).PropertyType.GetGenericArguments()[0]);
+                        var output = WorkflowInvoker.Invoke((Activity)Activator.CreateInstance(t), inputs).ElementAt(0);
+                        return output.Value.ToString();
                     }
 
             }
